@@ -41,13 +41,13 @@ public partial class App
 
         StartPipeServer();
         RegisterProtocolHandler();
-        ApplyLaunchAtStartup(Properties.Settings.Default.LaunchAtStartup);
+        ApplyLaunchAtStartup(CoolTools.Properties.Settings.Default.LaunchAtStartup);
 
         // Apply saved theme on launch. Stored value is "family:accent"
         // (e.g. "monokai:pink", "night-owl:blue") — split before looking up
         // accents per family.
-        var (themeFamily, accentName) = ParseThemeSetting(Properties.Settings.Default.ThemeName);
-        ApplyTheme(Properties.Settings.Default.DarkMode, themeFamily, accentName);
+        var (themeFamily, accentName) = ParseThemeSetting(CoolTools.Properties.Settings.Default.ThemeName);
+        ApplyTheme(CoolTools.Properties.Settings.Default.DarkMode, themeFamily, accentName);
 
         HandleProtocolArgs(e.Args);
 

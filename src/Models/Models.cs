@@ -48,3 +48,14 @@ public record NoteItem(
 public record NoteCreateResponse(string Id, string CreatedAt);
 
 public record NoteFormatResponse(string Title, string Content);
+
+/// <summary>
+/// LocalPath is null until the capture's file is cached on this machine.
+/// </summary>
+public record CaptureItem(
+    string Id,
+    string Filename,
+    string MimeType,
+    long SizeBytes,
+    string? LocalPath = null
+);
