@@ -40,6 +40,6 @@ public class CaptureService
                     AppState.Instance.RecentCaptures.Add(capture);
             });
         }
-        catch { }
+        catch { AppState.Instance.StatusMessage = "Failed to load captures"; }
     }
 }

@@ -21,7 +21,7 @@ public class NoteService
             if (response?.Data != null)
             {
                 // The collection is bound to UI, so it is replaced on the dispatcher thread; a
-                // null response leaves the current list untouched and errors are swallowed.
+                // null response leaves the current list untouched.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
                     AppState.Instance.Notes.Clear();
@@ -30,7 +30,7 @@ public class NoteService
                 });
             }
         }
-        catch { }
+        catch { AppState.Instance.StatusMessage = "Failed to load notes"; }
     }
 
     public async Task<NoteItem?> CreateNoteAsync()

@@ -25,7 +25,7 @@ public class ShareService
                     AppState.Instance.Shares.Add(batch[i]);
             });
         }
-        catch { }
+        catch { AppState.Instance.StatusMessage = "Failed to load shares"; }
     }
 
     public async Task ToggleActiveAsync(string id, bool isActive)

@@ -429,8 +429,6 @@ public partial class PreviewWindow : Window
         // Focus is deferred to Input priority so the box is in the visual tree before it takes
         // focus.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Func<bool>(() => tb.Focus()));
-
-        _undoActions.Push(() => TextLayer.Children.Remove(tb));
     }
 
     private void PlacePostIt(Point pos)
@@ -648,7 +646,12 @@ public partial class PreviewWindow : Window
         int w = (int)CanvasContainer.Width;
         int h = (int)CanvasContainer.Height;
         var rtb = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
-        rtb.Render(CanvasContainer);
+        // Rendered through a brush, since rendering the container itself draws it at its offset in
+        // the window (margin and centring), shifting the content and cropping the right and bottom.
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen())
+            dc.DrawRectangle(new VisualBrush(CanvasContainer) { Viewbox = new Rect(0, 0, w, h), ViewboxUnits = BrushMappingMode.Absolute }, null, new Rect(0, 0, w, h));
+        rtb.Render(visual);
 
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(rtb));
@@ -676,13 +679,24 @@ public partial class PreviewWindow : Window
 
         if (dlg.ShowDialog() == true)
         {
-            File.WriteAllBytes(dlg.FileName, bytes);
-            AppState.Instance.StatusMessage = $"Saved annotated image: {dlg.FileName}";
+            try
+            {
+                File.WriteAllBytes(dlg.FileName, bytes);
+                AppState.Instance.StatusMessage = $"Saved annotated image: {dlg.FileName}";
+            }
+            catch (Exception ex) { AppState.Instance.StatusMessage = $"Save failed: {ex.Message}"; }
         }
     }
 
     private async void ReplaceOriginal_Click(object sender, RoutedEventArgs e)
     {
+        // With no image loaded the render is only the blank placeholder, which must not overwrite
+        // the original on the server.
+        if (BackgroundImage.Source == null)
+        {
+            AppState.Instance.StatusMessage = "Replace failed: the image is not loaded";
+            return;
+        }
         var imageData = RenderAnnotatedImage();
         var filename = _capture.Filename;
 
