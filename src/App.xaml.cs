@@ -305,7 +305,7 @@ public partial class App
                     break;
                 }
             }
-            primaryFgHex = isDark ? "#0A0E17" : "#0A0E17"; // dark foreground in both
+            primaryFgHex = "#0A0E17"; // dark foreground in both
         }
         else // monokai (default)
         {
