@@ -21,8 +21,6 @@ public partial class PreviewWindow : Window
     private double _currentSize = 3;
     private AnnotationTool _currentTool;
 
-    private int _lastStrokeCount;
-
     // Stack of undo actions (strokes, shapes and text elements added)
     private readonly Stack<Action> _undoActions = new();
 
@@ -73,7 +71,6 @@ public partial class PreviewWindow : Window
             CanvasContainer.Width = bitmap.PixelWidth;
             CanvasContainer.Height = bitmap.PixelHeight;
 
-            _lastStrokeCount = InkLayer.Strokes.Count;
             InkLayer.StrokeCollected += InkLayer_StrokeCollected;
         }
         catch
